@@ -14,7 +14,7 @@ using System.Collections.Specialized;
 using System.Web;
 using System.Linq;
 using NetPath = System.IO.Path;
-using UI = System.Windows;
+using Wpf = System.Windows;
 
 namespace ObneTix.Navisworks
 {
@@ -141,16 +141,16 @@ namespace ObneTix.Navisworks
                             switch (action)
                             {
                                 case "test":
-                                    UI.MessageBox.Show("Navisworks plugin received test command", "ObneTix Sync Test", UI.MessageBoxButton.OK, UI.MessageBoxImage.Information);
+                                    Wpf.MessageBox.Show("Navisworks plugin received test command", "ObneTix Sync Test", Wpf.MessageBoxButton.OK, Wpf.MessageBoxImage.Information);
                                     break;
                                 case "elementnavisguid":
-                                    SwitchbackHandler.HandleSwitchback(query["elementnavisguid"]);
+                                    SwitchbackHandler.HandleSwitchback(parameters[0]);
                                     break;
                             }
                         }
                         break;
                     default:
-                        UI.MessageBox.Show("Unknown command ID: " + commandId);
+                        Wpf.MessageBox.Show("Unknown command ID: " + commandId);
                         break;
                 }
             }
@@ -158,7 +158,7 @@ namespace ObneTix.Navisworks
             {
                 Logger.Log($"Error executing command {commandId}: {ex.Message}");
                 Logger.Log($"StackTrace: {ex.StackTrace}");
-                UI.MessageBox.Show($"An error occurred: {ex.Message}\n\nPlease check the log file for more details.", "Error", UI.MessageBoxButton.OK, UI.MessageBoxImage.Error);
+                Wpf.MessageBox.Show($"An error occurred: {ex.Message}\n\nPlease check the log file for more details.", "Error", Wpf.MessageBoxButton.OK, Wpf.MessageBoxImage.Error);
             }
             // Always returns 0, even when a command failed. Errors are reported only through the
             // log and the message box.
@@ -219,7 +219,7 @@ namespace ObneTix.Navisworks
         {
             if (AppState.SelectedWorkspace == null || AppState.SelectedProject == null)
             {
-                UI.MessageBox.Show("Please configure a workspace and project first.", "Configuration Required", UI.MessageBoxButton.OK, UI.MessageBoxImage.Warning);
+                Wpf.MessageBox.Show("Please configure a workspace and project first.", "Configuration Required", Wpf.MessageBoxButton.OK, Wpf.MessageBoxImage.Warning);
                 return;
             }
             var analyticsView = new AnalyticsView(AppState.SelectedWorkspace, AppState.SelectedProject, _apiService);
@@ -237,16 +237,16 @@ namespace ObneTix.Navisworks
 
             if (string.IsNullOrEmpty(jwt))
             {
-                UI.MessageBox.Show("Please log in first.");
+                Wpf.MessageBox.Show("Please log in first.");
                 return;
             }
 
             if (AppState.SelectedWorkspace == null || AppState.SelectedProject == null)
             {
-                UI.MessageBox.Show("Please configure a workspace and project first.",
+                Wpf.MessageBox.Show("Please configure a workspace and project first.",
                     "Configuration Required",
-                    UI.MessageBoxButton.OK,
-                    UI.MessageBoxImage.Warning);
+                    Wpf.MessageBoxButton.OK,
+                    Wpf.MessageBoxImage.Warning);
                 return;
             }
 
@@ -256,7 +256,7 @@ namespace ObneTix.Navisworks
 
             var viewModel = new SyncOptionsViewModel(apiService, jwt);
 
-            UI.Application.Current.Dispatcher.Invoke(() =>
+            Wpf.Application.Current.Dispatcher.Invoke(() =>
             {
                 var syncOptionsView = new SyncOptionsView(viewModel);
                 syncOptionsView.Show();
@@ -298,16 +298,16 @@ namespace ObneTix.Navisworks
 
             if (string.IsNullOrEmpty(jwt))
             {
-                UI.MessageBox.Show("Please log in first.");
+                Wpf.MessageBox.Show("Please log in first.");
                 return;
             }
 
             if (AppState.SelectedWorkspace == null || AppState.SelectedProject == null)
             {
-                UI.MessageBox.Show("Please configure a workspace and project first.",
+                Wpf.MessageBox.Show("Please configure a workspace and project first.",
                     "Configuration Required",
-                    UI.MessageBoxButton.OK,
-                    UI.MessageBoxImage.Warning);
+                    Wpf.MessageBoxButton.OK,
+                    Wpf.MessageBoxImage.Warning);
                 return;
             }
 
@@ -331,7 +331,7 @@ namespace ObneTix.Navisworks
 
         public override bool TryShowCommandHelp(string commandId)
         {
-            UI.MessageBox.Show("Showing Help for command with the Id " + commandId);
+            Wpf.MessageBox.Show("Showing Help for command with the Id " + commandId);
             return true;
         }
 
@@ -352,7 +352,7 @@ namespace ObneTix.Navisworks
                 {
                     JwtStorage.ClearJwt();
                     _isLoggedIn = false;
-                    UI.MessageBox.Show("Logged out successfully");
+                    Wpf.MessageBox.Show("Logged out successfully");
                 }
                 else
                 {
@@ -361,7 +361,7 @@ namespace ObneTix.Navisworks
             }
             catch (Exception ex)
             {
-                UI.MessageBox.Show("Login/Logout error: " + ex.Message);
+                Wpf.MessageBox.Show("Login/Logout error: " + ex.Message);
             }
             CheckLoginState();
         }
@@ -384,17 +384,17 @@ namespace ObneTix.Navisworks
                     {
                         JwtStorage.SaveJwt(accessToken);
                         _isLoggedIn = true;
-                        UI.MessageBox.Show("Logged in successfully");
+                        Wpf.MessageBox.Show("Logged in successfully");
                         return true;
                     }
                     else
                     {
-                        UI.MessageBox.Show("Login failed: Empty token received");
+                        Wpf.MessageBox.Show("Login failed: Empty token received");
                     }
                 }
                 catch (Exception ex)
                 {
-                    UI.MessageBox.Show("Login failed: " + ex.Message);
+                    Wpf.MessageBox.Show("Login failed: " + ex.Message);
                 }
             }
             return false;
@@ -441,7 +441,7 @@ namespace ObneTix.Navisworks
             catch (Exception ex)
             {
                 Logger.Log("Error on LoadSettings().");
-                UI.MessageBox.Show($"An error occurred: {ex.Message}\n\nPlease check the log file for more details.", "Error", UI.MessageBoxButton.OK, UI.MessageBoxImage.Error);
+                Wpf.MessageBox.Show($"An error occurred: {ex.Message}\n\nPlease check the log file for more details.", "Error", Wpf.MessageBoxButton.OK, Wpf.MessageBoxImage.Error);
                 // "throw ex" resets the stack trace. The constructor's catch then logs it and
                 // leaves _settings null.
                 throw ex;

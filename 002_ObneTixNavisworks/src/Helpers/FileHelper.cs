@@ -8,13 +8,15 @@ namespace ObneTix.Navisworks.Helpers
     /// </summary>
     public static class FileHelper
     {
+        public const string FolderPath = @"C:\CustomDirectory";
+
         /// <summary>
         /// Always writes under the fixed folder, creating it if needed. Without append, or if the
         /// file is missing, the file is created or overwritten.
         /// </summary>
         public static void WriteToFile(string fileName, StringBuilder content, bool append = false)
         {
-            string path = @"C:\CustomDirectory";
+            string path = FolderPath;
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);

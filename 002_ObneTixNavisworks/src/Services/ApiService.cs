@@ -18,7 +18,7 @@ namespace ObneTix.Navisworks.Services
     public class ApiService
     {
         private readonly HttpClient _httpClient;
-        private const string BaseUrl = "https://client.bimcloud.example/api/v1";
+        private static string BaseUrl => Environment.GetEnvironmentVariable("OBNETIX_API_URL") ?? "https://client.bimcloud.example/api/v1";
 
         public ApiService()
         {
@@ -210,7 +210,8 @@ namespace ObneTix.Navisworks.Services
             string objectName = Path.GetFileName(filePath);
             byte[] fileContent = File.ReadAllBytes(filePath);
 
-            string signedUrl = $"https://storage.googleapis.com/upload/storage/v1/b/{bucketName}/o?uploadType=media&name={Uri.EscapeDataString(objectName)}";
+            string storageUrl = Environment.GetEnvironmentVariable("OBNETIX_STORAGE_URL") ?? "https://storage.googleapis.com";
+            string signedUrl = $"{storageUrl}/upload/storage/v1/b/{bucketName}/o?uploadType=media&name={Uri.EscapeDataString(objectName)}";
 
             // This uses a separate client with no Authorization header, so the bucket must accept
             // the request without the service token.

@@ -107,7 +107,7 @@ namespace ObneTix.Navisworks.UI.ViewModel
         /// Only direct children of the first root item are checked. Nested .nwc items and other
         /// root items are not listed, and a model with no root item gives an empty list.
         /// </summary>
-        private List<string> GetNwcFiles(Document document)
+        internal static List<string> GetNwcFiles(Document document)
         {
             var nwcFiles = new List<string>();
             var rootItem = document.Models.RootItems.FirstOrDefault();
@@ -143,7 +143,7 @@ namespace ObneTix.Navisworks.UI.ViewModel
         }
 
         // Compares only the file names, ignoring the directories of the registered paths.
-        private bool IsFileRegistered(string fileName, List<SourceFileModel> registeredFiles, out SourceFileModel matchedFile)
+        internal static bool IsFileRegistered(string fileName, List<SourceFileModel> registeredFiles, out SourceFileModel matchedFile)
         {
             // "C:\a\Site.NWC" matches a registered "site.nwc". When several registered files share
             // a name, the first in the list wins.
