@@ -44,7 +44,7 @@ namespace Autodesk.Navisworks.Api
         public Document()
         {
             ActiveView = new View(this);
-            State = new LcOpState(this);
+            State = new LcOpState();
         }
 
         public string FileName { get; set; }

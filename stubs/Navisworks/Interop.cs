@@ -6,12 +6,6 @@ namespace Autodesk.Navisworks.Api.Interop
     /// </summary>
     public class LcOpState
     {
-        public LcOpState(Document document)
-        {
-            Document = document;
-        }
-
-        public Document Document { get; }
         internal LcClCurrentIssue CurrentIssue { get; set; }
     }
 
