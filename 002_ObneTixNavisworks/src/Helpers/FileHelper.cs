@@ -8,15 +8,13 @@ namespace ObneTix.Navisworks.Helpers
     /// </summary>
     public static class FileHelper
     {
-        public const string FolderPath = @"C:\CustomDirectory";
-
         /// <summary>
         /// Always writes under the fixed folder, creating it if needed. Without append, or if the
-        /// file is missing, the file is created or overwritten.
+        /// file is missing, the file is created or overwritten. Returns the file's full path.
         /// </summary>
-        public static void WriteToFile(string fileName, StringBuilder content, bool append = false)
+        public static string WriteToFile(string fileName, StringBuilder content, bool append = false)
         {
-            string path = FolderPath;
+            string path = @"C:\CustomDirectory";
             if (!Directory.Exists(path))
             {
                 Directory.CreateDirectory(path);
@@ -32,6 +30,7 @@ namespace ObneTix.Navisworks.Helpers
             {
                 File.WriteAllText(fullPath, content.ToString());
             }
+            return fullPath;
         }
     }
 }

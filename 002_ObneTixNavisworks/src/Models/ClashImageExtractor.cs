@@ -15,6 +15,16 @@ namespace ObneTix.Navisworks.Models
     public class ClashImageExtractor
     {
         /// <summary>
+        /// The folder that the images are saved in.
+        /// </summary>
+        public static string OutputFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NavisworksClashImages");
+
+        /// <summary>
+        /// The name that a clash result's image is saved under.
+        /// </summary>
+        public static string ImageName(string testName, ClashResult clashResult) => $"{testName}_{clashResult.Guid}.png";
+
+        /// <summary>
         /// Saves one PNG per clash result in every clash test, in the user's documents folder. Each
         /// capture runs on the UI dispatcher, one at a time, since it changes the current issue and
         /// reads the active view.
@@ -24,7 +34,7 @@ namespace ObneTix.Navisworks.Models
             Document document = Application.ActiveDocument;
             SavedItemCollection clashTests = document.GetClash().TestsData.Tests;
 
-            string outputFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NavisworksClashImages");
+            string outputFolder = OutputFolder;
             Directory.CreateDirectory(outputFolder);
 
             LcClCurrentIssue instance = LcClCurrentIssue.GetInstance((LcOpState)Application.MainDocument.State);
@@ -71,7 +81,7 @@ namespace ObneTix.Navisworks.Models
                 // The test name goes into the file name unchanged, so characters not allowed in
                 // file names make the save throw. A rerun overwrites earlier files, since the name
                 // depends only on test and clash id.
-                string imageName = $"{testName}_{clashResult.Guid}.png";
+                string imageName = ImageName(testName, clashResult);
                 string savePath = Path.Combine(outputFolder, imageName);
                 clashImage.Save(savePath, System.Drawing.Imaging.ImageFormat.Png);
             }

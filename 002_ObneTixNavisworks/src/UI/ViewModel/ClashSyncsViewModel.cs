@@ -73,23 +73,21 @@ namespace ObneTix.Navisworks.UI.ViewModel
                                 Item1InternalNavisGUID = clashResult.Item1?.InstanceGuid.ToString(),
                                 Item2InternalNavisGUID = clashResult.Item2?.InstanceGuid.ToString()
                             });
-                            // The name that ClashImageExtractor saves this result's image under.
-                            imageNames.Add($"{test.DisplayName}_{clashResult.Guid}.png");
+                            imageNames.Add(ClashImageExtractor.ImageName(test.DisplayName, clashResult));
                         }
                     }
                 }
 
-                FileHelper.WriteToFile(ClashesFileName, new StringBuilder(JsonConvert.SerializeObject(records)));
-                await _apiService.UploadFileToBucket(bucketName, Path.Combine(FileHelper.FolderPath, ClashesFileName));
+                string clashesPath = FileHelper.WriteToFile(ClashesFileName, new StringBuilder(JsonConvert.SerializeObject(records)));
+                await _apiService.UploadFileToBucket(bucketName, clashesPath);
                 DateTime endTime = DateTime.Now;
                 await _apiService.NotifyClashExtractionComplete(_jwt, _workspaceId, _projectId, bucketName, crawlKey, startTime, endTime);
 
                 DateTime imagesStartTime = DateTime.Now;
                 await new ClashImageExtractor().ExtractClashImages();
-                string imageFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NavisworksClashImages");
                 foreach (string imageName in imageNames)
                 {
-                    await _apiService.UploadFileToBucket(bucketName, Path.Combine(imageFolder, imageName));
+                    await _apiService.UploadFileToBucket(bucketName, Path.Combine(ClashImageExtractor.OutputFolder, imageName));
                 }
                 await _apiService.NotifyClashImagesExtractionComplete(_jwt, _workspaceId, _projectId, bucketName, crawlKey, imagesStartTime, DateTime.Now);
 

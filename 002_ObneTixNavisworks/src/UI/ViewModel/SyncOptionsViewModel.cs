@@ -4,7 +4,6 @@ using ObneTix.Navisworks.Services;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -122,13 +121,11 @@ namespace ObneTix.Navisworks.UI.ViewModel
         }
 
         /// <summary>
-        /// Writes the records as JSON to a file named after the collector, in FileHelper's folder.
+        /// Writes the records as JSON to a file named after the collector, and returns its path.
         /// </summary>
         private static string WriteRecords<T>(string collectorKey, List<T> records)
         {
-            string fileName = collectorKey + ".json";
-            FileHelper.WriteToFile(fileName, new StringBuilder(JsonConvert.SerializeObject(records)));
-            return Path.Combine(FileHelper.FolderPath, fileName);
+            return FileHelper.WriteToFile(collectorKey + ".json", new StringBuilder(JsonConvert.SerializeObject(records)));
         }
 
         private void Finish(string message, MessageBoxImage image)
