@@ -62,6 +62,7 @@ namespace ObneTix.Tests
                     {
                         System.Threading.Thread.Sleep(100);
                     }
+                    Assert.True(WindowExists(), "The window standing in for Navisworks did not open.");
 
                     string log = RunLauncher("obnetix://switchback/navisworks/2024/elementnavisguid?elementnavisguid=3f2a9c1e-0b7d-4c55-9e21-6a8d2f4b7c10");
 
@@ -71,7 +72,10 @@ namespace ObneTix.Tests
                 }
                 finally
                 {
-                    navisworks.Kill();
+                    if (!navisworks.HasExited)
+                    {
+                        navisworks.Kill();
+                    }
                 }
             }
         }
