@@ -103,10 +103,10 @@ namespace ObneTix.Navisworks
                         ShowConfiguratorInitWindow();
                         break;
                     case "ID_Button_2":
-                        // Task.Run plus Wait blocks the host's UI thread until
-                        // ShowSyncOptionsViewAsync returns. That method then marshals the window
-                        // creation back through the dispatcher.
-                        Task.Run(() => ShowSyncOptionsViewAsync()).Wait();
+                        // Task.Run returns at once, leaving the host's UI thread free.
+                        // ShowSyncOptionsViewAsync then marshals the window creation back
+                        // through the dispatcher.
+                        Task.Run(() => ShowSyncOptionsViewAsync());
                         break;
                     case "ID_Button_3":
                         ShowAnalyticsView();
