@@ -18,12 +18,12 @@ namespace ObneTix.Navisworks.Launcher
         private static extern int GetWindowText(IntPtr hWnd, StringBuilder lpString, int nMaxCount);
 
         [DllImport("user32.dll")]
-        private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam);
+        private static extern IntPtr SendMessage(IntPtr hWnd, uint Msg, IntPtr wParam, ref COPYDATASTRUCT lParam);
 
         [DllImport("user32.dll")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);
 
-        private const uint WM_COMMAND = 0x0111;
+        private const uint WM_COPYDATA = 0x004A;
         private const int ID_SWITCHBACK_COMMAND = 32811;
 
         // Creates a named mutex (only allows one Launcher instance to run at a time)
@@ -72,12 +72,12 @@ namespace ObneTix.Navisworks.Launcher
                         {
                             Log("Navisworks window found");
                             SetForegroundWindow(navisworksWindow);
-                            // The command id goes in wParam and lParam points to an unmanaged
-                            // UTF-16 copy of the whole URI, so the receiving window gets the full
-                            // link, params included. SendMessage blocks until that window has
-                            // processed the message.
-                            SendMessage(navisworksWindow, WM_COMMAND, (IntPtr)ID_SWITCHBACK_COMMAND,
-                                        Marshal.StringToHGlobalUni(uri));
+                            // WM_COPYDATA carries the command id and a UTF-16 copy of the whole
+                            // URI, params included, which the system copies into the receiving
+                            // process. SendMessage blocks until that window has processed the
+                            // message.
+                            var link = new COPYDATASTRUCT { dwData = (IntPtr)ID_SWITCHBACK_COMMAND, cbData = (uri.Length + 1) * 2, lpData = uri };
+                            SendMessage(navisworksWindow, WM_COPYDATA, IntPtr.Zero, ref link);
                             Log("Message sent to Navisworks");
                         }
                         else
@@ -85,10 +85,11 @@ namespace ObneTix.Navisworks.Launcher
                             // Navisworks is not running. Attempt to start it.
                             Log($"Navisworks window not found, attempting to launch version {version}");
 
-                            // Main path for Navisworks installations
+                            // Main path for Navisworks installations; the version must fit in one
+                            // folder name, so the path stays inside the Autodesk folder
                             string navisworksPath = $@"C:\Program Files\Autodesk\Navisworks Manage {version}\Roamer.exe";
 
-                            if (File.Exists(navisworksPath))
+                            if (version.IndexOfAny(Path.GetInvalidFileNameChars()) < 0 && File.Exists(navisworksPath))
                             {
                                 try
                                 {
@@ -102,8 +103,8 @@ namespace ObneTix.Navisworks.Launcher
                                         navisworksWindow = FindNavisworksWindow(version);
                                         if (navisworksWindow != IntPtr.Zero)
                                         {
-                                            SendMessage(navisworksWindow, WM_COMMAND, (IntPtr)ID_SWITCHBACK_COMMAND,
-                                                      Marshal.StringToHGlobalUni(uri));
+                                            var link = new COPYDATASTRUCT { dwData = (IntPtr)ID_SWITCHBACK_COMMAND, cbData = (uri.Length + 1) * 2, lpData = uri };
+                                            SendMessage(navisworksWindow, WM_COPYDATA, IntPtr.Zero, ref link);
                                             Log("Message sent to newly launched Navisworks");
                                             break;
                                         }
@@ -222,6 +223,18 @@ namespace ObneTix.Navisworks.Launcher
                 Console.WriteLine($"Error writing to log: {ex.Message}");
             }
         }
+    }
+
+    /// <summary>
+    /// The lParam of WM_COPYDATA: a number and the bytes that the receiving window gets a copy of.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    struct COPYDATASTRUCT
+    {
+        public IntPtr dwData;
+        public int cbData;
+        [MarshalAs(UnmanagedType.LPWStr)]
+        public string lpData;
     }
 
     /// <summary>

@@ -198,20 +198,29 @@ namespace ObneTix.Navisworks
 
         /// <summary>
         /// async void: the login and the windows run from here, but exceptions have no awaiting
-        /// caller and the command returns before login finishes.
+        /// caller and the command returns before login finishes, so they are logged and shown
+        /// here.
         /// </summary>
         private async void ShowConfiguratorInitWindow()
         {
-            if (!_isLoggedIn)
+            try
             {
-                if (await HandleLogin())
+                if (!_isLoggedIn)
+                {
+                    if (await HandleLogin())
+                    {
+                        ShowConfiguratorInitWindowInternal();
+                    }
+                }
+                else
                 {
                     ShowConfiguratorInitWindowInternal();
                 }
             }
-            else
+            catch (Exception ex)
             {
-                ShowConfiguratorInitWindowInternal();
+                Logger.Log($"Error executing command ID_Button_1: {ex.Message}");
+                Wpf.MessageBox.Show($"An error occurred: {ex.Message}\n\nPlease check the log file for more details.", "Error", Wpf.MessageBoxButton.OK, Wpf.MessageBoxImage.Error);
             }
         }
 

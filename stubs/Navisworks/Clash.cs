@@ -13,9 +13,18 @@ namespace Autodesk.Navisworks.Api.Clash
     }
 
     /// <summary>
-    /// A clash test is a folder of saved items whose children are its results.
+    /// A clash test is a folder of saved items whose children are its results and its groups of
+    /// results.
     /// </summary>
     public class ClashTest : GroupItem
+    {
+    }
+
+    /// <summary>
+    /// A group of a clash test's results that the user has put together; its children are the
+    /// results.
+    /// </summary>
+    public class ClashResultGroup : GroupItem
     {
     }
 

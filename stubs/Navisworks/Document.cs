@@ -44,6 +44,7 @@ namespace Autodesk.Navisworks.Api
         public Document()
         {
             ActiveView = new View(this);
+            SavedViewpoints = new SavedItemTree(this);
             State = new LcOpState();
         }
 
@@ -51,7 +52,7 @@ namespace Autodesk.Navisworks.Api
         public string Title { get; set; }
         public ModelCollection Models { get; } = new ModelCollection();
         public Viewpoint CurrentViewpoint { get; } = new Viewpoint();
-        public SavedItemTree SavedViewpoints { get; } = new SavedItemTree();
+        public SavedItemTree SavedViewpoints { get; }
         public View ActiveView { get; }
         public LcOpState State { get; }
         internal DocumentClash Clash { get; } = new DocumentClash();

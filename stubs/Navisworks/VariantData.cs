@@ -47,6 +47,10 @@ namespace Autodesk.Navisworks.Api
 
         public VariantDataType DataType { get; }
 
+        public static VariantData FromDisplayString(string value) => new VariantData(VariantDataType.DisplayString, value);
+
+        internal bool IsEqualTo(VariantData other) => other != null && DataType == other.DataType && Equals(_value, other._value);
+
         private T As<T>(params VariantDataType[] types)
         {
             if (Array.IndexOf(types, DataType) < 0)

@@ -93,16 +93,34 @@ int SetForegroundWindow(intptr_t window)
     return 1;
 }
 
+/* The lParam of WM_COPYDATA: what the receiver is given a copy of. */
+typedef struct
+{
+    intptr_t data;
+    unsigned int size;
+    const unsigned char *bytes;
+} copy_data;
+
+#define WM_COPYDATA 0x004A
+
 /* Delivers the message as a ClientMessage of type WM_COMMAND: the message number in
- * l[0], wParam in l[1]. lParam points into this process and is not carried. */
+ * l[0], wParam in l[1]. lParam points into this process and is not carried, except for
+ * WM_COPYDATA: its bytes are copied into the window's WM_COPYDATA property, and its data
+ * number goes in l[2]. */
 intptr_t SendMessage(intptr_t window, unsigned int message, intptr_t w_param, intptr_t l_param)
 {
     Display *d = open_display();
     XEvent event;
-    (void)l_param;
     if (d == NULL)
         return 0;
     memset(&event, 0, sizeof event);
+    if (message == WM_COPYDATA)
+    {
+        const copy_data *copy = (const copy_data *)l_param;
+        XChangeProperty(d, (Window)window, XInternAtom(d, "WM_COPYDATA", False), XInternAtom(d, "UTF16", False), 8,
+                        PropModeReplace, copy->bytes, (int)copy->size);
+        event.xclient.data.l[2] = (long)copy->data;
+    }
     event.xclient.type = ClientMessage;
     event.xclient.window = (Window)window;
     event.xclient.message_type = XInternAtom(d, "WM_COMMAND", False);

@@ -22,7 +22,9 @@ namespace ObneTix.Tests
         public ApiServiceTests(LocalService service)
         {
             _service = service;
-            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            // A culture with another date separator and no AM/PM designator: the service reads one
+            // timestamp format whatever the user's machine uses.
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
         }
 
         [Fact]

@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace ObneTix.Tests
@@ -51,6 +53,25 @@ namespace ObneTix.Tests
             }
         }
 
+        /// <summary>
+        /// The bytes that the window was given a copy of, read as UTF-16 (empty when none).
+        /// </summary>
+        private static string ReceivedLink()
+        {
+            var start = new ProcessStartInfo("xprop", $"-name \"{NavisworksTitle}\" -f WM_COPYDATA 8x WM_COPYDATA")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            using (var probe = Process.Start(start))
+            {
+                string output = probe.StandardOutput.ReadToEnd();
+                probe.WaitForExit();
+                var bytes = output.Contains(" = ") ? output.Substring(output.IndexOf(" = ") + 3).Split(',').Select(b => Convert.ToByte(b.Trim(), 16)).ToArray() : new byte[0];
+                return Encoding.Unicode.GetString(bytes);
+            }
+        }
+
         [Fact]
         public void LinkIsForwardedToTheOpenNavisworksWindow()
         {
@@ -64,11 +85,13 @@ namespace ObneTix.Tests
                     }
                     Assert.True(WindowExists(), "The window standing in for Navisworks did not open.");
 
-                    string log = RunLauncher("obnetix://switchback/navisworks/2024/elementnavisguid?elementnavisguid=3f2a9c1e-0b7d-4c55-9e21-6a8d2f4b7c10");
+                    string link = "obnetix://switchback/navisworks/2024/elementnavisguid?elementnavisguid=3f2a9c1e-0b7d-4c55-9e21-6a8d2f4b7c10";
+                    string log = RunLauncher(link);
 
                     Assert.Contains("Navisworks version: 2024", log);
                     Assert.Contains("Matching Navisworks window found: " + NavisworksTitle, log);
                     Assert.Contains("Message sent to Navisworks", log);
+                    Assert.Equal(link + "\0", ReceivedLink());
                 }
                 finally
                 {

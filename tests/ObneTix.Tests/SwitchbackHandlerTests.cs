@@ -12,8 +12,7 @@ namespace ObneTix.Tests
         public void ElementLinkZoomsTheViewToTheElement()
         {
             var document = TestModel.Site();
-            var saved = new SavedViewpoint { DisplayName = document.Title };
-            document.SavedViewpoints.RootItem.Children.Add(saved);
+            document.SavedViewpoints.RootItem.Children.Add(new SavedViewpoint { DisplayName = document.Title });
             Application.ActiveDocument = document;
 
             SwitchbackHandler.HandleSwitchback($"obnetix://switchback/navisworks/2024/elementnavisguid?elementnavisguid={TestModel.WallGuid}");
@@ -22,6 +21,7 @@ namespace ObneTix.Tests
             // above its top as the box is across.
             var camera = JObject.Parse(document.CurrentViewpoint.GetCamera());
             Assert.Equal(new[] { 2.0, 1.0, 3 + System.Math.Sqrt(29) }, camera["Position"].ToObject<double[]>());
+            var saved = (SavedViewpoint)document.SavedViewpoints.RootItem.Children[0];
             Assert.Equal(document.CurrentViewpoint.GetCamera(), saved.Viewpoint.GetCamera());
         }
     }

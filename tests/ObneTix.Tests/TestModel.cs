@@ -37,9 +37,9 @@ namespace ObneTix.Tests
         public static Document Site()
         {
             var wall = Item("Wall",
-                Category("Item", ("Name", Text("Basic Wall")), ("Material", new VariantData(VariantDataType.NamedConstant, new NamedConstant("Concrete")))),
+                Category("Item", ("Name", Text("Basic Wall")), ("Material", new VariantData(VariantDataType.NamedConstant, new NamedConstant("Concrete"))), ("GUID", Text(WallGuid.ToString()))),
                 Category("Element ID", ("Value", Text("Element: 4521"))),
-                Category("Element", ("GUID", Text(WallGuid.ToString())), ("Width", new VariantData(VariantDataType.DoubleLength, 3.0))));
+                Category("Element", ("Width", new VariantData(VariantDataType.DoubleLength, 3.0))));
             wall.InstanceGuid = WallGuid;
             wall.Geometry = new BoundingBox3D(new Point3D(0, 0, 0), new Point3D(4, 2, 3));
             var group = Item("Wall Group", Category("Item", ("Type", Text("Instance"))));

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Autodesk.Navisworks.Api;
@@ -20,9 +22,15 @@ namespace ObneTix.Navisworks.Models
         public static string OutputFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "NavisworksClashImages");
 
         /// <summary>
-        /// The name that a clash result's image is saved under.
+        /// The name that a clash result's image is saved under; characters not allowed in file
+        /// names are replaced in the test name.
         /// </summary>
-        public static string ImageName(string testName, ClashResult clashResult) => $"{testName}_{clashResult.Guid}.png";
+        public static string ImageName(string testName, ClashResult clashResult) => $"{string.Join("_", testName.Split(Path.GetInvalidFileNameChars()))}_{clashResult.Guid}.png";
+
+        /// <summary>
+        /// A clash test's children, with the results of each clash group in the group's place.
+        /// </summary>
+        public static IEnumerable<SavedItem> Results(ClashTest test) => test.Children.SelectMany(child => child is ClashResultGroup group ? group.Children : (IEnumerable<SavedItem>)new[] { child });
 
         /// <summary>
         /// Saves one PNG per clash result in every clash test, in the user's documents folder. Each
@@ -54,7 +62,7 @@ namespace ObneTix.Navisworks.Models
             
             foreach (ClashTest test in clashTests)
             {
-                foreach (SavedItem child in test.Children)
+                foreach (SavedItem child in Results(test))
                 {
                     if (child is ClashResult clashResult)
                     {
@@ -78,9 +86,8 @@ namespace ObneTix.Navisworks.Models
 
             using (Bitmap clashImage = GenerateClashImage(document.ActiveView))
             {
-                // The test name goes into the file name unchanged, so characters not allowed in
-                // file names make the save throw. A rerun overwrites earlier files, since the name
-                // depends only on test and clash id.
+                // A rerun overwrites earlier files, since the name depends only on test and clash
+                // id.
                 string imageName = ImageName(testName, clashResult);
                 string savePath = Path.Combine(outputFolder, imageName);
                 clashImage.Save(savePath, System.Drawing.Imaging.ImageFormat.Png);

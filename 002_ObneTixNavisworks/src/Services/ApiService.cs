@@ -6,6 +6,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -146,8 +147,8 @@ namespace ObneTix.Navisworks.Services
             {
                 bucketname = bucketName,
                 crawlkey = crawlKey,
-                starttimestamp = startTime.ToString("d/M/yyyy h:mm:ss tt"),
-                endtimestamp = endTime.ToString("d/M/yyyy h:mm:ss tt")
+                starttimestamp = startTime.ToString("d/M/yyyy h:mm:ss tt", CultureInfo.InvariantCulture),
+                endtimestamp = endTime.ToString("d/M/yyyy h:mm:ss tt", CultureInfo.InvariantCulture)
             };
 
             var content = new StringContent(
@@ -264,8 +265,8 @@ namespace ObneTix.Navisworks.Services
             {
                 bucketname = bucketName,
                 crawlkey = crawlKey,
-                starttimestamp = startTime.ToString("d/M/yyyy h:mm:ss tt"),
-                endtimestamp = endTime.ToString("d/M/yyyy h:mm:ss tt")
+                starttimestamp = startTime.ToString("d/M/yyyy h:mm:ss tt", CultureInfo.InvariantCulture),
+                endtimestamp = endTime.ToString("d/M/yyyy h:mm:ss tt", CultureInfo.InvariantCulture)
             };
 
             var content = new StringContent(
@@ -311,8 +312,8 @@ namespace ObneTix.Navisworks.Services
                     {
                         bucketname = bucketName,
                         crawlkey = crawlKey,
-                        starttimestamp = startTime.ToString("d/M/yyyy h:mm:ss tt"),
-                        endtimestamp = endTime.ToString("d/M/yyyy h:mm:ss tt")
+                        starttimestamp = startTime.ToString("d/M/yyyy h:mm:ss tt", CultureInfo.InvariantCulture),
+                        endtimestamp = endTime.ToString("d/M/yyyy h:mm:ss tt", CultureInfo.InvariantCulture)
                     };
 
                     var content = new StringContent(

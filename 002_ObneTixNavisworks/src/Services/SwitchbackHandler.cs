@@ -73,20 +73,20 @@ namespace ObneTix.Navisworks.Services
         }
 
         /// <summary>
-        /// Matches the id against any property whose display name is "GUID", in whatever category
-        /// it sits. Zero matches shows an informational message; several matches zoom to the first
-        /// one only.
+        /// Matches the id against the value of the "GUID" property in the "Item" category. Zero
+        /// matches shows an informational message; several matches zoom to the first one only.
         /// </summary>
         private static void ProcessDocument(Document document, string elementGuid)
         {
             Log($"ProcessDocument called with GUID: {elementGuid}");
 
             var search = new Search();
-            var searchCondition = SearchCondition.HasPropertyByDisplayName("GUID", elementGuid);
+            // The whole model is searched: every model and the items below them.
+            search.Selection.SelectAll();
+            var searchCondition = SearchCondition.HasPropertyByDisplayName("Item", "GUID").EqualValue(VariantData.FromDisplayString(elementGuid));
             search.SearchConditions.Add(searchCondition);
 
-            // The second argument asks the search to look below the given scope as well, not only
-            // at the top items.
+            // The second argument has the host report the search's progress.
             var searchResults = search.FindAll(document, true);
             Log($"Search results count: {searchResults.Count}");
 
@@ -168,9 +168,9 @@ namespace ObneTix.Navisworks.Services
 
                     if (savedViewItem is SavedViewpoint savedViewpoint)
                     {
-                        // Get the new camera settings and update saved viewpoint
-                        string newJsonSettings = document.CurrentViewpoint.CreateCopy().GetCamera();
-                        savedViewpoint.Viewpoint.SetCamera(newJsonSettings);
+                        // A saved viewpoint is read-only: the document replaces it with a copy
+                        // that takes the new current view
+                        document.SavedViewpoints.ReplaceFromCurrentView(savedViewpoint);
                         Log("Updated saved viewpoint");
                     }
                     else

@@ -59,7 +59,7 @@ namespace ObneTix.Navisworks.UI.ViewModel
                 var imageNames = new List<string>();
                 foreach (ClashTest test in Application.ActiveDocument.GetClash().TestsData.Tests)
                 {
-                    foreach (SavedItem child in test.Children)
+                    foreach (SavedItem child in ClashImageExtractor.Results(test))
                     {
                         if (child is ClashResult clashResult)
                         {

@@ -87,6 +87,8 @@ namespace ObneTix.Navisworks.UI.Views
             finally
             {
                 HideLoading();
+                // The workspaces are loaded only once, so the window's client is released here.
+                _httpClient.Dispose();
             }
         }
 
