@@ -104,9 +104,9 @@ namespace ObneTix.Navisworks
                         break;
                     case "ID_Button_2":
                         // Task.Run returns at once, leaving the host's UI thread free.
-                        // ShowSyncOptionsViewAsync then marshals the window creation back
+                        // ShowSyncOptionsView then marshals the window creation back
                         // through the dispatcher.
-                        Task.Run(() => ShowSyncOptionsViewAsync());
+                        Task.Run(() => ShowSyncOptionsView());
                         break;
                     case "ID_Button_3":
                         ShowAnalyticsView();
@@ -236,11 +236,10 @@ namespace ObneTix.Navisworks
         }
 
         /// <summary>
-        /// Despite its name this method is synchronous, and it runs on a thread-pool thread via
-        /// Task.Run. That is why only the window creation is sent through the dispatcher. The
-        /// message boxes before it are shown off the UI thread.
+        /// Runs on a thread-pool thread via Task.Run. That is why only the window creation is sent
+        /// through the dispatcher. The message boxes before it are shown off the UI thread.
         /// </summary>
-        private void ShowSyncOptionsViewAsync()
+        private void ShowSyncOptionsView()
         {
             string jwt = JwtStorage.GetJwt();
 

@@ -122,11 +122,11 @@ namespace ObneTix.Navisworks.Models
                     }
                     
                     // Try with doubleSize parameter for 2020
-                    generateMethod2021 = view.GetType().GetMethod("GenerateImage", new[] { imageGenerationStyleType, typeof(int), typeof(int), typeof(double), typeof(bool) });
-                    if (generateMethod2021 != null)
+                    var generateMethod2020 = view.GetType().GetMethod("GenerateImage", new[] { imageGenerationStyleType, typeof(int), typeof(int), typeof(double), typeof(bool) });
+                    if (generateMethod2020 != null)
                     {
                         object scenePlusOverlay = Enum.Parse(imageGenerationStyleType, "ScenePlusOverlay");
-                        return (Bitmap)generateMethod2021.Invoke(view, new object[] { scenePlusOverlay, 800, 600, 0.0, true });
+                        return (Bitmap)generateMethod2020.Invoke(view, new object[] { scenePlusOverlay, 800, 600, 0.0, true });
                     }
                 }
 

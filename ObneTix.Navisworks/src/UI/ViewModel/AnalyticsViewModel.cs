@@ -74,7 +74,7 @@ namespace ObneTix.Navisworks.UI.ViewModel
                     {
                         FileName = nwdFile,
                         Registered = IsFileRegistered(nwdFile, registeredFiles, out matchedNwdFile),
-                        ProjectId = matchedNwdFile?.IdSourceFiles ?? 0
+                        SourceFileId = matchedNwdFile?.IdSourceFiles ?? 0
                     });
 
                     // NWC Files
@@ -85,7 +85,7 @@ namespace ObneTix.Navisworks.UI.ViewModel
                         {
                             FileName = nwcFile,
                             Registered = IsFileRegistered(nwcFile, registeredFiles, out matchedNwcFile),
-                            ProjectId = matchedNwcFile?.IdSourceFiles ?? 0
+                            SourceFileId = matchedNwcFile?.IdSourceFiles ?? 0
                         });
                     }
                 });
@@ -157,6 +157,6 @@ namespace ObneTix.Navisworks.UI.ViewModel
     {
         public string FileName { get; set; }
         public bool Registered { get; set; }
-        public int ProjectId { get; set; }
+        public int SourceFileId { get; set; }
     }
 }
