@@ -192,8 +192,7 @@ namespace ObneTix.Navisworks.Services
 
             if (response.IsSuccessStatusCode)
             {
-                var res = await response.Content.ReadAsStringAsync();
-                return res;
+                return await response.Content.ReadAsStringAsync();
             }
             else
             {
@@ -240,8 +239,7 @@ namespace ObneTix.Navisworks.Services
 
             if (response.IsSuccessStatusCode)
             {
-                var res = await response.Content.ReadAsStringAsync();
-                return res;
+                return await response.Content.ReadAsStringAsync();
             }
             else
             {

@@ -129,8 +129,7 @@ namespace ObneTix.Navisworks.UI.ViewModel
             try
             {
                 var jwt = JwtStorage.GetJwt(); // Fetch the stored JWT
-                var modelList = await _apiService.GetSourceFiles(jwt, workspaceId, projectId); // Send JWT with the API request
-                return modelList;
+                return await _apiService.GetSourceFiles(jwt, workspaceId, projectId); // Send JWT with the API request
             }
             catch (Exception ex)
             {
